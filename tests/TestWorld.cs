@@ -15,11 +15,14 @@ internal static class TestWorld
     public const string PoV = "installed treextr.pathofvalheiman\n";
     public const string Hollow = "installed org.bepinex.plugins.odinshollow\nlocation OdinsHollowDungeon\n";
 
+    /// <summary>The file of the world last loaded, where the game saves it.</summary>
+    public static string WorldPath { get; private set; } = "";
+
     public static void Load(string world)
     {
-        var path = Path.GetTempFileName();
-        File.WriteAllText(path, world);
-        Game.Load(path, typeof(PassiveTree.PathOfValheiman).Assembly, typeof(OdinsHollow.OdinsHollowPlugin).Assembly);
+        WorldPath = Path.GetTempFileName();
+        File.WriteAllText(WorldPath, world);
+        Game.Load(WorldPath, typeof(PassiveTree.PathOfValheiman).Assembly, typeof(OdinsHollow.OdinsHollowPlugin).Assembly);
         Game.LoadPlugins(typeof(ProgramPlugin).Assembly);
     }
 
