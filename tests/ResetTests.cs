@@ -104,6 +104,19 @@ public sealed class ResetTests
     }
 
     [Fact]
+    public void ASecondJobCannotStartWhileTheFirstRuns()
+    {
+        Load(PoV + "key pov_power_at_1_1\nobject Rock 1 30 1 id=1:1");
+        Frames.Next();
+        Game.Console.TryRunCommand("reset_zones 0 0");
+        Game.Console.TryRunCommand("repair_pov");
+        Frames.RunUntilIdle(100);
+
+        Assert.Contains("PoV repair did not start: The maintenance job could not start because another one is still running.", Log);
+        Assert.Empty(Left);
+    }
+
+    [Fact]
     public void TreasureCachesWithAnIdStayInState0Or2()
     {
         Run(PoV + """
