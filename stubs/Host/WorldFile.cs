@@ -10,7 +10,8 @@ using BepInEx.Bootstrap;
 using UnityEngine;
 
 /// <summary>
-/// One entry a line; '#' starts a comment. For example:
+/// One entry a line; a line that starts with '#' is a comment. A name that the saving game did not
+/// know is written as '#' and its hash. For example:
 /// <code>
 /// installed treextr.pathofvalheiman
 /// key pov_power_at_100_200
@@ -29,8 +30,8 @@ public static class WorldFile
 
     public static void Load(string path, Action<string> install)
     {
-        var lines = File.ReadAllLines(path).Select(line => line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries))
-            .Where(words => words.Length > 0).ToList();
+        var lines = File.ReadAllLines(path).Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            .Where(words => words.Length > 0 && !words[0].StartsWith('#')).ToList();
         installed.Clear();
         foreach (var words in lines.Where(words => words[0] == "installed"))
         {
