@@ -430,8 +430,9 @@ namespace FreshWorld.Engine
             }
 
             HashSet<ZDOID> chosen = new HashSet<ZDOID>(selected.Select((OdinsHollowDungeons.Interior interior) => interior.RootId));
-            // Packs and target links can change after Capture, so every remembered content source
-            // is read again before any ownership decision.
+            // Packs and target links can change after Capture, so the links are dropped and every
+            // remembered content source is read again before any ownership decision.
+            linked.Clear();
             foreach (ZDO source in contentSources.Values.ToArray())
             {
                 if (source.IsValid() && owners.TryGetValue(source.GetInt(IdKey, 0), out OdinsHollowDungeons.Interior owner))

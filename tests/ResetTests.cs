@@ -91,6 +91,20 @@ public sealed class ResetTests
         Assert.Contains("deleted 6 objects, kept 2.", log);
     }
 
+    [Fact]
+    public void ContentDroppedFromAPackAfterCaptureNoLongerGoesWithTheDungeon()
+    {
+        Load(Dungeon);
+        var hollow = new OdinsHollowDungeons();
+        for (var start = hollow.Initialize(() => { }); start.MoveNext();) Frames.Next();
+        hollow.Capture();
+        ZDOMan.instance.m_objectsByID[new ZDOID(1, 3)].Set("OH_Pack".GetStableHashCode(), "");
+
+        var plan = hollow.Prepare([new Vector2s(0, 0)], _ => true, _ => false);
+
+        Assert.Equal(new uint[] { 1, 2, 3, 4 }, plan.DeletedContent.Select(zdo => zdo.m_uid.ID).Order());
+    }
+
     [Theory]
     [InlineData("reset_zones")]
     [InlineData("reset_zones 0 x")]
