@@ -250,7 +250,7 @@ namespace FreshWorld.Engine
         {
             var grouped = source.Where(line => line != null).Select(line => line.Split(new[] { ' ' }, 2))
                 .GroupBy(parts => parts[0], StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.ToArray(), StringComparer.Ordinal);
-            var anchors = new Dictionary<string, (int X, int Z, int Theme, int Mode)>(StringComparer.Ordinal);
+            var anchors = new Dictionary<string, (int X, int Z, int Theme, int Variant)>(StringComparer.Ordinal);
             var ambiguous = new HashSet<string>(StringComparer.Ordinal);
             // Anchors are read only when exactly one pov_hallssites line carries a value.
             // Otherwise every gate key below is counted as invalid.
@@ -285,9 +285,8 @@ namespace FreshWorld.Engine
                 var value = group.Value[0][1].Split('_');
                 if (value.Length != 3 || !Integer(value[0], out int x) || !Integer(value[1], out int z) || !ValidCoordinate(x)
                     || !ValidCoordinate(z) || !Integer(value[2], out int level) || level <= 0) { invalid++; continue; }
-                // The variant comes from the anchor's coordinate parity. For example, anchor (3,4)
-                // gives (3+4)&1 = 1.
-                records.Add(new Record(HallsGate, x, z, id, anchor.Theme, (anchor.X + anchor.Z) & 1, level, anchor.Mode));
+                // The variant is the site token's own. For example, token "3_4_8_2" gives variant 2.
+                records.Add(new Record(HallsGate, x, z, id, anchor.Theme, anchor.Variant, level));
             }
         }
 

@@ -15,7 +15,7 @@ public sealed class RepairTests
             key pov_warden_altar_1_10_20
             key pov_power_at_30_-100
             key pov_power_at_done_1
-            key pov_hallssites 3_4_8_1
+            key pov_hallssites 3_4_8_2
             key pov_hallsgate_3_4 10_20_5
             """, "repair_pov");
 
@@ -23,7 +23,7 @@ public sealed class RepairTests
         AssertPlaced("PT_PowerAltar", 30, -100, 97.7f);
         var gate = AssertPlaced("PoV_HallsGate", 10, 20, 315f);
         Assert.Equal("3_4", gate.GetString("h.gsite".GetStableHashCode()));
-        Assert.Equal(new[] { 1, 1, 5 }, new[] { "h.gtheme", "h.gvar", "pt.enc.lvl" }.Select(key => gate.GetInt(key.GetStableHashCode())));
+        Assert.Equal(new[] { 1, 2, 5 }, new[] { "h.gtheme", "h.gvar", "pt.enc.lvl" }.Select(key => gate.GetInt(key.GetStableHashCode())));
         Assert.True(log.IndexOf("Saved the world before PoV repair.") < log.IndexOf("Restored"));
         Assert.DoesNotContain("object PT_WardenAltar", File.ReadAllText(WorldPath));
         Assert.Contains("PoV repair: restored=3, existing=0, skipped=0, invalid records=0.", log);
