@@ -29,7 +29,7 @@ namespace FreshWorld.Engine
         private readonly Dictionary<ZDOID, ZDO> contentSources = new Dictionary<ZDOID, ZDO>();
         private int refreshedFrame = -1;
 
-        private static readonly int LocationHash = "OdinsHollowDungeon".GetStableHashCode();
+        private static readonly int LocationHash = LocationName.GetStableHashCode();
         private static readonly AccessTools.FieldRef<ZoneSystem, Dictionary<int, ZoneSystem.ZoneLocation>> LocationsByHash =
             AccessTools.FieldRefAccess<ZoneSystem, Dictionary<int, ZoneSystem.ZoneLocation>>("m_locationsByHash");
         private static readonly int LayoutKey = "OH_DG_Layout".GetStableHashCode();
@@ -706,7 +706,7 @@ namespace FreshWorld.Engine
                 object[] arguments = { layout, 0, null };
                 // The reader's room count must equal the number of chunks. For example,
                 // "OHDG1;…|a|b" must yield 2 rooms.
-                if (!(deserialize.Invoke(null, arguments) is bool ok && ok) || !(arguments[2] is System.Collections.IList rooms) || rooms.Count != chunks.Length - 1)
+                if (!(deserialize.Invoke(null, arguments) is bool ok && ok) || !(arguments[2] is IList rooms) || rooms.Count != chunks.Length - 1)
                 {
                     throw Invalid("saved rooms are missing or unreadable", root);
                 }
