@@ -18,13 +18,13 @@ namespace FreshWorld.Engine
     {
         private const string LocationName = "OdinsHollowDungeon";
         private const string PluginGuid = "org.bepinex.plugins.odinshollow";
-        private OdinsHollowDungeons.LayoutContract contract;
+        private LayoutContract contract;
         private object startRoom;
         private bool hasTaggedObjects;
 
-        private readonly Dictionary<ZDOID, OdinsHollowDungeons.Interior> roots = new Dictionary<ZDOID, OdinsHollowDungeons.Interior>();
-        private readonly Dictionary<int, OdinsHollowDungeons.Interior> owners = new Dictionary<int, OdinsHollowDungeons.Interior>();
-        private readonly Dictionary<Vector2s, List<OdinsHollowDungeons.Interior>> sectors = new Dictionary<Vector2s, List<OdinsHollowDungeons.Interior>>();
+        private readonly Dictionary<ZDOID, Interior> roots = new Dictionary<ZDOID, Interior>();
+        private readonly Dictionary<int, Interior> owners = new Dictionary<int, Interior>();
+        private readonly Dictionary<Vector2s, List<Interior>> sectors = new Dictionary<Vector2s, List<Interior>>();
         private readonly Dictionary<ZDOID, ZDOID> linked = new Dictionary<ZDOID, ZDOID>();
         private readonly Dictionary<ZDOID, ZDO> contentSources = new Dictionary<ZDOID, ZDO>();
         private int refreshedFrame = -1;
@@ -50,7 +50,7 @@ namespace FreshWorld.Engine
             // block the reset.
             if (LocationsByHash(world).TryGetValue(LocationHash, out ZoneSystem.ZoneLocation definition) &&
                 IsDungeonLocation(definition) &&
-                world.m_locationInstances.Values.Any((ZoneSystem.LocationInstance instance) => instance.m_placed && ReferenceEquals(instance.m_location, definition)))
+                world.m_locationInstances.Values.Any(instance => instance.m_placed && ReferenceEquals(instance.m_location, definition)))
             {
                 throw new System.InvalidOperationException("A placed Odin's Hollow entrance requires the owning mod before reset.");
             }
@@ -69,7 +69,7 @@ namespace FreshWorld.Engine
                 yield break;
             }
 
-            contract = new OdinsHollowDungeons.LayoutContract();
+            contract = new LayoutContract();
             SoftReferenceableAssets.SoftReference<GameObject> entrance = definition.m_prefab;
             if (!entrance.IsValid)
             {
@@ -154,7 +154,7 @@ namespace FreshWorld.Engine
                     hasTaggedObjects = true;
                 }
 
-                if (owners.TryGetValue(id, out OdinsHollowDungeons.Interior owner))
+                if (owners.TryGetValue(id, out Interior owner))
                 {
                     RememberLinks(zdo, owner);
                 }
@@ -177,28 +177,28 @@ namespace FreshWorld.Engine
         {
             // Returns true only when the root was added or rebuilt, which tells callers that a
             // reindex is needed.
-            if (roots.TryGetValue(zdo.m_uid, out OdinsHollowDungeons.Interior current) && current.Matches(zdo))
+            if (roots.TryGetValue(zdo.m_uid, out Interior current) && current.Matches(zdo))
             {
                 return false;
             }
 
-            roots[zdo.m_uid] = new OdinsHollowDungeons.Interior(zdo, ReadBoxes(zdo));
+            roots[zdo.m_uid] = new Interior(zdo, ReadBoxes(zdo));
             return true;
         }
 
-        private List<OdinsHollowDungeons.InteriorBox> ReadBoxes(ZDO root)
+        private List<InteriorBox> ReadBoxes(ZDO root)
         {
             // Roots known only by their layout string get no boxes, so they own content by ID and
             // link only.
             if (!IsWorldRoot(root))
             {
-                return new List<OdinsHollowDungeons.InteriorBox>();
+                return new List<InteriorBox>();
             }
 
             string layout = root.GetString(LayoutKey, "");
             if (contract == null)
             {
-                contract = new OdinsHollowDungeons.LayoutContract();
+                contract = new LayoutContract();
             }
 
             // Roots can only be resolved after Initialize has read the entrance room from the
@@ -210,7 +210,7 @@ namespace FreshWorld.Engine
 
             // The fixed entrance room is always the first box, placed at the root pose with no
             // extra offset or rotation.
-            List<OdinsHollowDungeons.InteriorBox> result = new List<OdinsHollowDungeons.InteriorBox> { contract.Transform(root, startRoom, Vector3.zero, Quaternion.identity) };
+            List<InteriorBox> result = new List<InteriorBox> { contract.Transform(root, startRoom, Vector3.zero, Quaternion.identity) };
             if (layout.Length == 0)
             {
                 // An ID or pending content without a saved layout means the rooms cannot be
@@ -237,7 +237,7 @@ namespace FreshWorld.Engine
 
             refreshedFrame = Time.frameCount;
             bool changed = false;
-            foreach (OdinsHollowDungeons.Interior interior in roots.Values.ToArray())
+            foreach (Interior interior in roots.Values.ToArray())
             {
                 // A root that was destroyed or reused under another ID is dropped. One whose saved
                 // fields changed is read again.
@@ -263,7 +263,7 @@ namespace FreshWorld.Engine
         {
             owners.Clear();
             sectors.Clear();
-            foreach (OdinsHollowDungeons.Interior interior in roots.Values)
+            foreach (Interior interior in roots.Values)
             {
                 // ID 0 is never indexed, so objects without a saved ID never resolve through the
                 // owners table.
@@ -280,9 +280,9 @@ namespace FreshWorld.Engine
 
                 foreach (Vector2s sector in interior.Zones)
                 {
-                    if (!sectors.TryGetValue(sector, out List<OdinsHollowDungeons.Interior> list))
+                    if (!sectors.TryGetValue(sector, out List<Interior> list))
                     {
-                        sectors[sector] = list = new List<OdinsHollowDungeons.Interior>();
+                        sectors[sector] = list = new List<Interior>();
                     }
 
                     list.Add(interior);
@@ -294,42 +294,42 @@ namespace FreshWorld.Engine
         /// Lookup order: the root itself, then the saved dungeon ID, then an attached link, and
         /// only then position inside room boxes.
         /// </summary>
-        private OdinsHollowDungeons.Interior Owner(ZDO zdo)
+        private Interior Owner(ZDO zdo)
         {
             Refresh();
             // A root that is new or whose saved state changed is read and indexed at once, so it
             // is never judged by stale boxes.
-            if (IsRoot(zdo) && (!roots.TryGetValue(zdo.m_uid, out OdinsHollowDungeons.Interior current) || !current.Matches(zdo)))
+            if (IsRoot(zdo) && (!roots.TryGetValue(zdo.m_uid, out Interior current) || !current.Matches(zdo)))
             {
                 Remember(zdo);
                 Reindex();
             }
 
-            if (roots.TryGetValue(zdo.m_uid, out OdinsHollowDungeons.Interior root))
+            if (roots.TryGetValue(zdo.m_uid, out Interior root))
             {
                 return root;
             }
 
-            if (owners.TryGetValue(zdo.GetInt(IdKey, 0), out OdinsHollowDungeons.Interior byId))
+            if (owners.TryGetValue(zdo.GetInt(IdKey, 0), out Interior byId))
             {
                 RememberLinks(zdo, byId);
                 return byId;
             }
 
-            if (linked.TryGetValue(zdo.m_uid, out ZDOID rootId) && roots.TryGetValue(rootId, out OdinsHollowDungeons.Interior byLink))
+            if (linked.TryGetValue(zdo.m_uid, out ZDOID rootId) && roots.TryGetValue(rootId, out Interior byLink))
             {
                 return byLink;
             }
 
-            if (!sectors.TryGetValue(ZoneSystem.GetZone(zdo.GetPosition()), out List<OdinsHollowDungeons.Interior> candidates))
+            if (!sectors.TryGetValue(ZoneSystem.GetZone(zdo.GetPosition()), out List<Interior> candidates))
             {
                 return null;
             }
 
-            OdinsHollowDungeons.Interior found = null;
-            foreach (OdinsHollowDungeons.Interior candidate in candidates)
+            Interior found = null;
+            foreach (Interior candidate in candidates)
             {
-                if (candidate.Boxes.Any((OdinsHollowDungeons.InteriorBox box) => box.Contains(zdo.GetPosition())))
+                if (candidate.Boxes.Any(box => box.Contains(zdo.GetPosition())))
                 {
                     // A point inside boxes of two different interiors cannot be assigned safely,
                     // so the reset stops.
@@ -345,7 +345,7 @@ namespace FreshWorld.Engine
             return found;
         }
 
-        private void RememberLinks(ZDO parent, OdinsHollowDungeons.Interior owner)
+        private void RememberLinks(ZDO parent, Interior owner)
         {
             // Kept so that Prepare can read this object's links again later.
             contentSources[parent.m_uid] = parent;
@@ -377,7 +377,7 @@ namespace FreshWorld.Engine
             }
         }
 
-        private void AddLink(ZDOID id, OdinsHollowDungeons.Interior owner)
+        private void AddLink(ZDOID id, Interior owner)
         {
             // A conflict counts only when the earlier link points to a different root that is
             // still registered. A link to a removed root is overwritten.
@@ -415,7 +415,7 @@ namespace FreshWorld.Engine
 
             // Only world roots are selected. Objects that carry only a layout string are tracked
             // for ownership but never reset on their own.
-            OdinsHollowDungeons.Interior[] selected = roots.Values.Where((OdinsHollowDungeons.Interior interior) => IsWorldRoot(interior.Root) && resetAnchors.Contains(interior.Anchor)).ToArray();
+            Interior[] selected = roots.Values.Where(interior => IsWorldRoot(interior.Root) && resetAnchors.Contains(interior.Anchor)).ToArray();
             foreach (Vector2s anchor in resetAnchors)
             {
                 // Each placed dungeon location in a reset anchor must match exactly one selected
@@ -423,19 +423,19 @@ namespace FreshWorld.Engine
                 // of a dungeon.
                 if (ZoneSystem.instance.m_locationInstances.TryGetValue(anchor, out ZoneSystem.LocationInstance instance) && instance.m_placed &&
                     instance.m_location != null && IsDungeonLocation(instance.m_location) &&
-                    selected.Count((OdinsHollowDungeons.Interior interior) => interior.Anchor == anchor) != 1)
+                    selected.Count(interior => interior.Anchor == anchor) != 1)
                 {
                     throw new System.InvalidOperationException($"Odin's Hollow at {anchor}: a unique saved location proxy is required before reset.");
                 }
             }
 
-            HashSet<ZDOID> chosen = new HashSet<ZDOID>(selected.Select((OdinsHollowDungeons.Interior interior) => interior.RootId));
+            HashSet<ZDOID> chosen = new HashSet<ZDOID>(selected.Select(interior => interior.RootId));
             // Packs and target links can change after Capture, so the links are dropped and every
             // remembered content source is read again before any ownership decision.
             linked.Clear();
             foreach (ZDO source in contentSources.Values.ToArray())
             {
-                if (source.IsValid() && owners.TryGetValue(source.GetInt(IdKey, 0), out OdinsHollowDungeons.Interior owner))
+                if (source.IsValid() && owners.TryGetValue(source.GetInt(IdKey, 0), out Interior owner))
                 {
                     RememberLinks(source, owner);
                 }
@@ -446,10 +446,10 @@ namespace FreshWorld.Engine
             {
                 // One snapshot serves both passes. Linking must finish before ownership is
                 // resolved, because Owner falls back to links before it tries box position.
-                ZDO[] snapshot = GameWorld.AllZDOs().Where((ZDO zdo) => zdo.IsValid()).ToArray();
+                ZDO[] snapshot = GameWorld.AllZDOs().Where(zdo => zdo.IsValid()).ToArray();
                 foreach (ZDO zdo in snapshot)
                 {
-                    if (owners.TryGetValue(zdo.GetInt(IdKey, 0), out OdinsHollowDungeons.Interior owner))
+                    if (owners.TryGetValue(zdo.GetInt(IdKey, 0), out Interior owner))
                     {
                         RememberLinks(zdo, owner);
                     }
@@ -459,7 +459,7 @@ namespace FreshWorld.Engine
                 // already see the complete link table.
                 foreach (ZDO zdo in snapshot)
                 {
-                    OdinsHollowDungeons.Interior found = Owner(zdo);
+                    Interior found = Owner(zdo);
                     if (found != null && chosen.Contains(found.RootId))
                     {
                         // A chosen interior's object that the foreign rule wants kept blocks the
@@ -474,16 +474,16 @@ namespace FreshWorld.Engine
                 }
             }
 
-            HashSet<Vector2s> protectedSectors = new HashSet<Vector2s>(selected.SelectMany((OdinsHollowDungeons.Interior interior) => interior.Zones));
+            HashSet<Vector2s> protectedSectors = new HashSet<Vector2s>(selected.SelectMany(interior => interior.Zones));
             // Linked content can sit outside the room boxes, so the sectors of everything slated
             // for deletion are protected as well as the interior's own sectors.
-            protectedSectors.UnionWith(deletedContent.Select((ZDO zdo) => ZoneSystem.GetZone(zdo.GetPosition())));
+            protectedSectors.UnionWith(deletedContent.Select(zdo => ZoneSystem.GetZone(zdo.GetPosition())));
 
             // Runs once here and is also handed to the plan, so the same checks can run again
             // right before deletion.
             void Validate()
             {
-                foreach (OdinsHollowDungeons.Interior interior in selected)
+                foreach (Interior interior in selected)
                 {
                     if (!interior.Root.IsValid() || !interior.Matches(interior.Root))
                     {
@@ -507,7 +507,7 @@ namespace FreshWorld.Engine
                     return true;
                 }
 
-                OdinsHollowDungeons.Interior owner = Owner(zdo);
+                Interior owner = Owner(zdo);
                 // Tagged objects with no known root are kept. Owned objects are kept unless their
                 // interior was chosen for this reset.
                 return owner == null ? zdo.GetInt(IdKey, 0) != 0 : !chosen.Contains(owner.RootId);
@@ -520,13 +520,13 @@ namespace FreshWorld.Engine
                     return;
                 }
 
-                HashSet<int> ids = new HashSet<int>(selected.Select((OdinsHollowDungeons.Interior interior) => interior.Id).Where((int id) => id != 0));
+                HashSet<int> ids = new HashSet<int>(selected.Select(interior => interior.Id).Where(id => id != 0));
                 foreach (ZDO zdo in GameWorld.AllZDOs())
                 {
                     // After deletion nothing of a chosen dungeon may remain: not its root, its ID,
                     // a linked object, or anything inside one of its boxes.
                     if (zdo.IsValid() && (chosen.Contains(zdo.m_uid) || ids.Contains(zdo.GetInt(IdKey, 0)) || (linked.TryGetValue(zdo.m_uid, out ZDOID rootId) && chosen.Contains(rootId)) ||
-                                          selected.Any((OdinsHollowDungeons.Interior interior) => interior.Boxes.Any((OdinsHollowDungeons.InteriorBox box) => box.Contains(zdo.GetPosition())))))
+                                          selected.Any(interior => interior.Boxes.Any(box => box.Contains(zdo.GetPosition())))))
                     {
                         throw Invalid("interior objects appeared or survived deletion", selected[0].Root);
                     }
@@ -551,7 +551,7 @@ namespace FreshWorld.Engine
             public readonly ZDOID RootId;
             public readonly Vector2s Anchor;
             public readonly int Id;
-            public readonly List<OdinsHollowDungeons.InteriorBox> Boxes;
+            public readonly List<InteriorBox> Boxes;
             public readonly HashSet<Vector2s> Zones = new HashSet<Vector2s>();
             private readonly string layout;
             private readonly Vector3 position;
@@ -561,7 +561,7 @@ namespace FreshWorld.Engine
             private readonly int prefab;
             private readonly int location;
 
-            public Interior(ZDO root, List<OdinsHollowDungeons.InteriorBox> boxes)
+            public Interior(ZDO root, List<InteriorBox> boxes)
             {
                 Root = root;
                 RootId = root.m_uid;
@@ -575,7 +575,7 @@ namespace FreshWorld.Engine
                 Anchor = ZoneSystem.GetZone(position);
                 pending = root.GetBool("OH_DG_ContentPending".GetStableHashCode(), false);
                 manual = root.GetBool("OH_DG_Manual".GetStableHashCode(), false);
-                foreach (OdinsHollowDungeons.InteriorBox box in boxes)
+                foreach (InteriorBox box in boxes)
                 {
                     Vector2s min = ZoneSystem.GetZone(box.Bounds.min);
                     Vector2s max = ZoneSystem.GetZone(box.Bounds.max);
@@ -691,7 +691,7 @@ namespace FreshWorld.Engine
                 throw new System.InvalidOperationException("Odin's Hollow fixed entrance room cannot be resolved; reset stopped.");
             }
 
-            public List<OdinsHollowDungeons.InteriorBox> Read(ZDO root, string layout)
+            public List<InteriorBox> Read(ZDO root, string layout)
             {
                 string[] chunks = layout.Split('|');
                 // The first chunk must carry the "OHDG1;" header, and the rest are rooms. At most
@@ -711,7 +711,7 @@ namespace FreshWorld.Engine
                     throw Invalid("saved rooms are missing or unreadable", root);
                 }
 
-                List<OdinsHollowDungeons.InteriorBox> result = new List<OdinsHollowDungeons.InteriorBox>();
+                List<InteriorBox> result = new List<InteriorBox>();
                 foreach (object placed in rooms)
                 {
                     object template = room.GetValue(placed);
@@ -724,7 +724,7 @@ namespace FreshWorld.Engine
                 return result;
             }
 
-            public OdinsHollowDungeons.InteriorBox Transform(ZDO root, object box, Vector3 p, Quaternion r)
+            public InteriorBox Transform(ZDO root, object box, Vector3 p, Quaternion r)
             {
                 Vector3 local = (Vector3)center.GetValue(box);
                 Vector3 extent = (Vector3)half.GetValue(box);
@@ -763,7 +763,7 @@ namespace FreshWorld.Engine
                     throw Invalid("interior is outside the supported elevated world space", root);
                 }
 
-                return new OdinsHollowDungeons.InteriorBox(worldCenter, worldRotation, extent, result);
+                return new InteriorBox(worldCenter, worldRotation, extent, result);
             }
 
             private static bool Finite(Vector3 p) => !float.IsNaN(p.x) && !float.IsNaN(p.y) && !float.IsNaN(p.z) && !float.IsInfinity(p.x) && !float.IsInfinity(p.y) && !float.IsInfinity(p.z);
