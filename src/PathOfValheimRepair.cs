@@ -266,12 +266,12 @@ namespace FreshWorld.Engine
                         || variant < 0 || variant > 2) { ambiguous.Add(id); invalid++; continue; }
                     // Only these single flag values are accepted. Combined or unknown values make
                     // the site ambiguous.
-                    int mode = flags switch { 1 => 0, 8 => 1, 2 => 2, 4 => 3, 16 => 4, 512 => 5, 32 => 6, 64 => 7, _ => -1 };
-                    if (mode < 0) { ambiguous.Add(id); invalid++; continue; }
+                    int theme = flags switch { 1 => 0, 8 => 1, 2 => 2, 4 => 3, 16 => 4, 512 => 5, 32 => 6, 64 => 7, _ => -1 };
+                    if (theme < 0) { ambiguous.Add(id); invalid++; continue; }
                     // A duplicate site token marks the id ambiguous. Ids marked ambiguous by a
                     // malformed token also block a later valid one.
                     if (anchors.ContainsKey(id)) { ambiguous.Add(id); continue; }
-                    anchors.Add(id, (x, z, mode, variant));
+                    anchors.Add(id, (x, z, theme, variant));
                 }
             foreach (var group in grouped.Where(pair => pair.Key.StartsWith("pov_hallsgate_", StringComparison.Ordinal)))
             {
@@ -297,8 +297,8 @@ namespace FreshWorld.Engine
             // The zone index is floor((v+32)/64), computed in float, and it must lie strictly
             // inside the short range. For example, 100 gives 132/64 = 2.06, which is zone 2.
             float scaled = (float)((value + 32d) / 64d);
-            double zoneX = Math.Floor(scaled);
-            return zoneX > short.MinValue && zoneX < short.MaxValue;
+            double zone = Math.Floor(scaled);
+            return zone > short.MinValue && zone < short.MaxValue;
         }
 
         private void CountSkipped(Record record, string reason)
