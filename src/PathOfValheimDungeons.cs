@@ -108,8 +108,7 @@ internal sealed class PathOfValheimDungeons
         foreach (var root in roots.Values)
         {
             if (!IsRoot(root)) continue;
-            var state = ReadState(root);
-            Retain(root, state);
+            Retain(root, ReadState(root));
         }
     }
 
